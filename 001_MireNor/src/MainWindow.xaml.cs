@@ -140,7 +140,7 @@ namespace MireNor
                             xReader.Read();
                             if (xReader.Value.ToString() == "CSV")
                             {
-                                rb_CentralServer.IsChecked = false;
+                                rb_PrintMonitor.IsChecked = true;
                             }
                             else
                             {
@@ -152,7 +152,7 @@ namespace MireNor
                             xReader.Read();
                             if(xReader.Value.ToString() == "CS")
                             {
-                                rb_English.IsChecked = false;
+                                rb_Czech.IsChecked = true;
                             }
                             else
                             {
