@@ -10,7 +10,6 @@ using System.Text;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using Xunit;
-using ZenmeBex.Print.Monitor;
 
 // The tests share the program's folder (config.xml, Spool, Data): one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -120,9 +119,9 @@ namespace ZenmeBex.Print.Monitor.Tests
                 "</ZenmeBexPrintMonitor>\n");
         }
 
-        private static string AddPrinter(string name)
+        private static void AddPrinter(string name)
         {
-            return Directory.CreateDirectory(Path.Combine(Folder, "Spool", name)).FullName;
+            Directory.CreateDirectory(Path.Combine(Folder, "Spool", name));
         }
 
         private static string Print(string printer, params string[] lines)
