@@ -91,6 +91,9 @@ namespace PrinterQueueWatch
         {
             lock (printers)
             {
+                if (disposed)
+                    return;
+
                 foreach (string printer in printers)
                 {
                     string folder = Path.Combine(PrinterInformationCollection.SpoolFolder, printer);
@@ -118,8 +121,7 @@ namespace PrinterQueueWatch
                     }
                 }
 
-                if (!disposed)
-                    timer.Change(500, Timeout.Infinite);
+                timer.Change(500, Timeout.Infinite);
             }
         }
 
