@@ -57,10 +57,22 @@ namespace MireNor
 
         private void serviceStatus(object sender, EventArgs e)
         {
-            ServiceController service = new ServiceController("ZenmeBexPrintMonitor");
+            ServiceControllerStatus status;
+            using (ServiceController service = new ServiceController("ZenmeBexPrintMonitor"))
+            {
+                try
+                {
+                    status = service.Status;
+                }
+                catch (InvalidOperationException)
+                {
+                    // Sluzba neni nainstalovana
+                    return;
+                }
+            }
             if (rb_Czech.IsChecked.Value == true)
             {
-                switch (service.Status)
+                switch (status)
                 {
                     case ServiceControllerStatus.Running:
                         l_StatusService.Content = "Status: Spuštěna";
@@ -84,7 +96,7 @@ namespace MireNor
             }
             else
             {
-                switch (service.Status)
+                switch (status)
             {
                 case ServiceControllerStatus.Running:
                     l_StatusService.Content = "Status: Running";
@@ -267,7 +279,10 @@ namespace MireNor
 
         private void b_Filter_Click(object sender, RoutedEventArgs e)
         {
-            ReadReport(dp_From.SelectedDate.Value, dp_To.SelectedDate.Value);
+            if (dp_From.SelectedDate.HasValue && dp_To.SelectedDate.HasValue)
+            {
+                ReadReport(dp_From.SelectedDate.Value, dp_To.SelectedDate.Value);
+            }
         }
 
         private void ReadReport(DateTime from, DateTime to)

@@ -47,6 +47,7 @@ namespace ZenmeBex.Print.Monitor
         private List<string> forcedDevice = new List<string>();
         private PrinterMonitorComponent printMonitor = new PrinterMonitorComponent();
         private readonly System.Timers.Timer _timer;
+        private readonly object cacheLock = new object();
 
         #endregion
 
@@ -102,54 +103,58 @@ namespace ZenmeBex.Print.Monitor
 
             if (File.Exists(path))
             {
-                WaitForFile(path);
-
-                foreach (var jsonstring in File.ReadAllLines(path))
+                lock (cacheLock)
                 {
-                    if(caught)
+                    WaitForFile(path);
+
+                    foreach (var jsonstring in File.ReadAllLines(path))
                     {
-                        var request = new RestRequest(PrintQueueWatcher.ZenmeBexPath, Method.POST);
-                        request.AddParameter("application/json; charset=utf-8", jsonstring, ParameterType.RequestBody);
-                        request.RequestFormat = DataFormat.Json;
+                        if(caught)
+                        {
+                            var request = new RestRequest(PrintQueueWatcher.ZenmeBexPath, Method.POST);
+                            request.AddParameter("application/json; charset=utf-8", jsonstring, ParameterType.RequestBody);
+                            request.RequestFormat = DataFormat.Json;
 
-                        var json = client.Execute<Int32>(request);
-                        caught = (json.ResponseStatus == ResponseStatus.Completed);
+                            var json = client.Execute<Int32>(request);
+                            caught = (json.ResponseStatus == ResponseStatus.Completed);
 
-                        if (!caught)
-                            _log.Warn("Error during requesting ZenmeBex (status: {0}, error: {1})", json.ResponseStatus, json.ErrorMessage);
+                            if (!caught)
+                                _log.Warn("Error during requesting ZenmeBex (status: {0}, error: {1})", json.ResponseStatus, json.ErrorMessage);
 
-                        countEntries++;
-                    }
-                }
-
-                if (!caught && countEntries > 1)
-                {
-                    int count = 0;
-
-                    foreach(var jsonstring in File.ReadAllLines(path))
-                    {
-                        count++;
-                        
-                        if (count > countEntries - 1)
-                        { 
-                            using (StreamWriter w = File.AppendText(path + ".tmp"))
-                            {
-                                w.WriteLine(jsonstring);
-                            }
+                            countEntries++;
                         }
                     }
 
-                    _log.Info("Timer did not trasfered all data because of server connection error.");
+                    if (!caught && countEntries > 1)
+                    {
+                        int count = 0;
+                        File.Delete(path + ".tmp");
 
-                    File.Delete(path);
-                    File.Move(path + ".tmp", path);
-                }
+                        foreach(var jsonstring in File.ReadAllLines(path))
+                        {
+                            count++;
+                        
+                            if (count > countEntries - 1)
+                            { 
+                                using (StreamWriter w = File.AppendText(path + ".tmp"))
+                                {
+                                    w.WriteLine(jsonstring);
+                                }
+                            }
+                        }
 
-                if(caught)
-                {
-                    _log.Info("Timer successfully transfers data to server.");
+                        _log.Info("Timer did not trasfered all data because of server connection error.");
 
-                    File.Delete(path);
+                        File.Delete(path);
+                        File.Move(path + ".tmp", path);
+                    }
+
+                    if(caught)
+                    {
+                        _log.Info("Timer successfully transfers data to server.");
+
+                        File.Delete(path);
+                    }
                 }
             }
             else
@@ -191,26 +196,29 @@ namespace ZenmeBex.Print.Monitor
                     }
                     else
                     {
-                        string header = "time,id,name,printer,user,pages,format,copies,color,duplex";
+                        string header = "time;id;name;printer;user;pages;format;copies;color;duplex";
                         w = new StreamWriter(path);
                         w.WriteLine(Encrypt(header, "PASSPHRASE_PLACEHOLDER"));
                     }
 
-                    line = "\"" +
-                    args.PrintJob.Submitted + "\";\"" +
-                    args.PrintJob.JobId + "\";\"" +
-                    args.PrintJob.Document + "\";\"" +
-                    args.PrintJob.PrinterName + "\";\"" +
-                    args.PrintJob.UserName + "\";\"" +
-                    args.PrintJob.PagesPrinted + "\";\"" +
-                    args.PrintJob.PaperKind + "(" + args.PrintJob.PaperLength + "x" + args.PrintJob.PaperWidth + ")" + "\";\"" +
-                    args.PrintJob.Copies + "\";\"" +
-                    color + "\";\"" +
-                    args.PrintJob.Duplex +
-                    "\"";
+                    using (w)
+                    {
+                        line = "\"" +
+                        args.PrintJob.Submitted + "\";\"" +
+                        args.PrintJob.JobId + "\";\"" +
+                        args.PrintJob.Document + "\";\"" +
+                        args.PrintJob.PrinterName + "\";\"" +
+                        args.PrintJob.UserName + "\";\"" +
+                        args.PrintJob.PagesPrinted + "\";\"" +
+                        args.PrintJob.PaperKind + "(" + args.PrintJob.PaperLength + "x" + args.PrintJob.PaperWidth + ")" + "\";\"" +
+                        args.PrintJob.Copies + "\";\"" +
+                        color + "\";\"" +
+                        args.PrintJob.Duplex +
+                        "\"";
 
-                    w.WriteLine(Encrypt(line, "PASSPHRASE_PLACEHOLDER"));
-                    w.Close();
+                        w.WriteLine(Encrypt(line, "PASSPHRASE_PLACEHOLDER"));
+                        w.Close();
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -278,9 +286,12 @@ namespace ZenmeBex.Print.Monitor
 
                         string path = AppDomain.CurrentDomain.BaseDirectory + "\\Data\\server.dat";
 
-                        using (StreamWriter w = File.AppendText(path))
+                        lock (cacheLock)
                         {
-                            w.WriteLine(jsonstring);
+                            using (StreamWriter w = File.AppendText(path))
+                            {
+                                w.WriteLine(jsonstring);
+                            }
                         }
                     }
                 }

@@ -171,7 +171,7 @@ namespace ZenmeBex.Print.Monitor.Tests
 
             string[] lines = File.ReadAllLines(csv).Select(l => PrintQueueWatcher.Decrypt(l, "PASSPHRASE_PLACEHOLDER")).ToArray();
             Assert.Equal(3, lines.Length);
-            Assert.Equal("time,id,name,printer,user,pages,format,copies,color,duplex", lines[0]);
+            Assert.Equal("time;id;name;printer;user;pages;format;copies;color;duplex", lines[0]);
             Dictionary<string, string[]> byPrinter = lines.Skip(1).Select(l => l.Split(';').Select(f => f.Trim('"')).ToArray()).ToDictionary(f => f[3]);
             Assert.Equal(new[] { "Report.pdf", "Colour", "alice", "3", "A4(2970x2100)", "2", "True", "True" }, byPrinter["Colour"].Skip(2));
             Assert.Equal("False", byPrinter["Mono"][8]);
