@@ -98,7 +98,7 @@ namespace ZenmeBex.Print.Monitor
             _log.Info("Timer check cache.");
 
             var client = new RestClient(this.zenmebexServer);
-            bool caught = true;
+            bool sent = true;
             int countEntries = 0;
 
             if (File.Exists(path))
@@ -109,23 +109,23 @@ namespace ZenmeBex.Print.Monitor
 
                     foreach (var jsonstring in File.ReadAllLines(path))
                     {
-                        if(caught)
+                        if(sent)
                         {
                             var request = new RestRequest(PrintQueueWatcher.ZenmeBexPath, Method.POST);
                             request.AddParameter("application/json; charset=utf-8", jsonstring, ParameterType.RequestBody);
                             request.RequestFormat = DataFormat.Json;
 
-                            var json = client.Execute<Int32>(request);
-                            caught = (json.ResponseStatus == ResponseStatus.Completed);
+                            var response = client.Execute<Int32>(request);
+                            sent = (response.ResponseStatus == ResponseStatus.Completed);
 
-                            if (!caught)
-                                _log.Warn("Error during requesting ZenmeBex (status: {0}, error: {1})", json.ResponseStatus, json.ErrorMessage);
+                            if (!sent)
+                                _log.Warn("Error during requesting ZenmeBex (status: {0}, error: {1})", response.ResponseStatus, response.ErrorMessage);
 
                             countEntries++;
                         }
                     }
 
-                    if (!caught && countEntries > 1)
+                    if (!sent && countEntries > 1)
                     {
                         int count = 0;
                         File.Delete(path + ".tmp");
@@ -149,7 +149,7 @@ namespace ZenmeBex.Print.Monitor
                         File.Move(path + ".tmp", path);
                     }
 
-                    if(caught)
+                    if(sent)
                     {
                         _log.Info("Timer successfully transfers data to server.");
 
@@ -278,11 +278,11 @@ namespace ZenmeBex.Print.Monitor
                     request.AddParameter("application/json; charset=utf-8", jsonstring, ParameterType.RequestBody);
                     
                     request.RequestFormat = DataFormat.Json;
-                    var json = client.Execute<Int32>(request);
+                    var response = client.Execute<Int32>(request);
 
-                    if (json.ResponseStatus != ResponseStatus.Completed)
+                    if (response.ResponseStatus != ResponseStatus.Completed)
                     {
-                        _log.Warn("Error during requesting ZenmeBex (status: {0}, error: {1})", json.ResponseStatus, json.ErrorMessage);
+                        _log.Warn("Error during requesting ZenmeBex (status: {0}, error: {1})", response.ResponseStatus, response.ErrorMessage);
 
                         string path = AppDomain.CurrentDomain.BaseDirectory + "\\Data\\server.dat";
 
